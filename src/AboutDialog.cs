@@ -61,11 +61,13 @@ internal sealed class AboutDialog : Form
     /// </summary>
     private Rectangle _constraintWorkingArea;
     private int _constraintDpi;
+#if !MONO
     /// <summary>
     /// Overlay that is currently running, or null; StartDogEasterEgg refuses to start another while
     /// it is set.
     /// </summary>
     private DogEasterEggOverlay? _easterEgg;
+#endif
 
     public AboutDialog(Icon appIcon)
     {
@@ -85,6 +87,11 @@ internal sealed class AboutDialog : Form
         // font inherit it.
         BuildInterface();
     }
+
+#if MONO
+    // Mono's WinForms has no Control.DeviceDpi; its forms are laid out at 96 dpi.
+    private new int DeviceDpi => 96;
+#endif
 
     protected override void OnLoad(EventArgs e)
     {
@@ -120,6 +127,7 @@ internal sealed class AboutDialog : Form
             ApplyWindowConstraints(workingArea, DeviceDpi);
     }
 
+#if !MONO
     protected override void OnDpiChanged(DpiChangedEventArgs e)
     {
         base.OnDpiChanged(e);
@@ -135,17 +143,20 @@ internal sealed class AboutDialog : Form
         ApplyWindowConstraints(workingArea, dpi);
         Bounds = UiSelectionLogic.CalculateAboutBounds(workingArea, dpi);
     }
+#endif
 
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {
         // While an overlay is running, Escape only cancels it and returns true, so the key is
         // consumed and does not reach the close button registered as CancelButton; otherwise
         // Escape falls through and closes the dialog.
+#if !MONO
         if (keyData == Keys.Escape && _easterEgg is not null)
         {
             _easterEgg.Cancel();
             return true;
         }
+#endif
 
         return base.ProcessCmdKey(ref msg, keyData);
     }
@@ -153,7 +164,9 @@ internal sealed class AboutDialog : Form
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
         // Cancels any running overlay so it does not keep playing after the dialog closes.
+#if !MONO
         _easterEgg?.Cancel();
+#endif
         base.OnFormClosing(e);
     }
 
@@ -251,7 +264,9 @@ internal sealed class AboutDialog : Form
         // length.
         dedication.Links.Clear();
         dedication.Links.Add(AboutDialogContent.DedicationLinkStart, "Frida".Length, "dog-easter-egg");
+#if !MONO
         dedication.LinkClicked += (_, _) => StartDogEasterEgg();
+#endif
         dedication.Margin = new Padding(0, 10, 0, 0);
         _body.Controls.Add(dedication, 0, 4);
 
@@ -384,6 +399,7 @@ internal sealed class AboutDialog : Form
         }
     }
 
+#if !MONO
     private void StartDogEasterEgg()
     {
         // Only one overlay at a time, and none once the dialog has no handle or is being disposed.
@@ -409,6 +425,7 @@ internal sealed class AboutDialog : Form
             throw;
         }
     }
+#endif
 
     /// <summary>
     /// Top-docked single-column panel that grows and shrinks with its content.

@@ -27,6 +27,11 @@ internal class CardPanel : Panel
         AutoSizeMode = AutoSizeMode.GrowAndShrink;
     }
 
+#if MONO
+    // Mono's WinForms has no Control.DeviceDpi; its forms are laid out at 96 dpi.
+    private new int DeviceDpi => 96;
+#endif
+
     protected override void OnSizeChanged(EventArgs e)
     {
         base.OnSizeChanged(e);

@@ -356,6 +356,7 @@ public static partial class ClipboardFormats
     /// Multiline and case-insensitive: matches the first line starting with SourceURL:, and the
     /// lazy group with trailing \s* leaves out spaces and the \r of a CRLF line end.
     /// </summary>
-    [GeneratedRegex(@"(?im)^SourceURL:\s*(.+?)\s*$")]
-    private static partial Regex SourceUrlRegex();
+    private static readonly Regex SourceUrlPattern = new(@"(?im)^SourceURL:\s*(.+?)\s*$");
+
+    private static Regex SourceUrlRegex() => SourceUrlPattern;
 }

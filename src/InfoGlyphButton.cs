@@ -60,8 +60,8 @@ internal sealed class InfoGlyphButton : Button
             GlyphSource = family.Equals(
                     InfoGlyphProvider.FluentFontFamily,
                     StringComparison.OrdinalIgnoreCase)
-                ? InfoGlyphSource.WindowsFluentGlyph
-                : InfoGlyphSource.WindowsMdl2Glyph;
+                ? InfoGlyphSource.SegoeFluentIcons
+                : InfoGlyphSource.SegoeMdl2Assets;
         }
         else
         {

@@ -307,7 +307,7 @@ internal static class LocalDocumentSource
 
         // Looks the class up among running COM objects; a failure code yields null rather than an
         // exception.
-        return GetActiveObject(ref classId, nint.Zero, out object? value) == Success ? value : null;
+        return GetActiveObject(ref classId, IntPtr.Zero, out object? value) == Success ? value : null;
     }
 
     /// <summary>

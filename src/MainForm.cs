@@ -137,6 +137,11 @@ public sealed class MainForm : Form
         Resize += (_, _) => ApplyResponsiveLayout();
     }
 
+#if MONO
+    // Mono's WinForms has no Control.DeviceDpi; its forms are laid out at 96 dpi.
+    private new int DeviceDpi => 96;
+#endif
+
     protected override void OnLoad(EventArgs e)
     {
         base.OnLoad(e);
@@ -171,6 +176,7 @@ public sealed class MainForm : Form
         }
     }
 
+#if !MONO
     protected override void OnDpiChanged(DpiChangedEventArgs e)
     {
         base.OnDpiChanged(e);
@@ -187,6 +193,7 @@ public sealed class MainForm : Form
         Bounds = UiSelectionLogic.CalculateResponsiveMainBounds(workingArea, dpi);
         ApplyResponsiveLayout();
     }
+#endif
 
     /// <summary>
     /// Stores the area and DPI used, then sets the minimum size from them and caps the maximum at
@@ -1352,7 +1359,7 @@ public sealed class MainForm : Form
         _captured = null;
         _capturedAddedToCollection = false;
         RefreshCollectionStatus();
-        SetStatus(requested == InsertionOrder.SourceAfterEachText
+        SetStatus(requested == InsertionOrder.SourceBelowEachText
             ? "Einfügeordnung gespeichert: Quelle direkt unter jedem Text."
             : "Sammelmodus aktiv: Texte werden zuerst eingefügt; Quellen folgen über „Quellen jetzt einfügen“.");
     }

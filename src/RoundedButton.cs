@@ -50,6 +50,11 @@ internal sealed class RoundedButton : Button
         ApplyColors(false);
     }
 
+#if MONO
+    // Mono's WinForms has no Control.DeviceDpi; its forms are laid out at 96 dpi.
+    private new int DeviceDpi => 96;
+#endif
+
     protected override void OnSizeChanged(EventArgs e)
     {
         base.OnSizeChanged(e);
