@@ -680,7 +680,7 @@ public sealed class MainForm : Form
     /// (10,20) inside the card gives (15,25). If the ancestor is not in the parent chain, the sum
     /// runs to the top-level control.
     /// </summary>
-    private static Rectangle BoundsRelativeTo(Control control, Control ancestor)
+    internal static Rectangle BoundsRelativeTo(Control control, Control ancestor)
     {
         Point location = control.Location;
         for (Control? parent = control.Parent; parent is not null && !ReferenceEquals(parent, ancestor); parent = parent.Parent)
@@ -695,7 +695,7 @@ public sealed class MainForm : Form
     /// Creates the handles and lays out each control before and after its children, so parents size
     /// themselves from the final sizes of their children.
     /// </summary>
-    private static void PerformLayoutTree(Control control)
+    internal static void PerformLayoutTree(Control control)
     {
         control.CreateControl();
         control.PerformLayout();
