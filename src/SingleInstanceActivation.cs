@@ -1,0 +1,40 @@
+/*
+ * Keeps the tool to one instance per session. A named mutex held for the process's lifetime
+ * decides the role; a second start posts a registered window message to all top-level windows, and
+ * the first instance's main window comes forward when it receives it.
+ */
+using System.Threading;
+
+namespace QuellenHelfer;
+
+internal static class SingleInstanceActivation
+{
+    private const string MutexName = @"Local\QuellenHelfer.SingleInstance";
+    private static readonly uint ActivationMessage = NativeMethods.RegisterWindowMessage("QuellenHelfer.ActivateInstance");
+    private static Mutex? _instanceMutex;
+
+    /// <summary>
+    /// The primary keeps the mutex until the process ends; a secondary releases its handle at once.
+    /// </summary>
+    public static SingleInstanceRole AcquireRole()
+    {
+        var mutex = new Mutex(true, MutexName, out bool createdNew);
+        if (!createdNew)
+        {
+            mutex.Dispose();
+            return SingleInstanceRole.Secondary;
+        }
+
+        _instanceMutex = mutex;
+        return SingleInstanceRole.Primary;
+    }
+
+    public static void ActivatePrimary() =>
+        NativeMethods.PostMessage(NativeMethods.HwndBroadcast, ActivationMessage, IntPtr.Zero, IntPtr.Zero);
+
+    /// <summary>
+    /// A failed registration yields 0, which must not turn every empty message into a request.
+    /// </summary>
+    public static bool IsActivationMessage(int message) =>
+        ActivationMessage != 0 && message == (int)ActivationMessage;
+}
