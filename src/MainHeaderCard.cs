@@ -66,6 +66,7 @@ internal sealed class MainHeaderCard : CardPanel
             _actions.Controls.Add(new WrappingLabel
             {
                 Text = action,
+                Dock = DockStyle.None,
                 Font = AppTheme.CreateUiFont(9F),
                 ForeColor = AppTheme.MutedText,
                 BackColor = AppTheme.SurfaceSoft,

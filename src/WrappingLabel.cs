@@ -13,23 +13,23 @@ internal sealed class WrappingLabel : Label
     public WrappingLabel()
     {
         AutoSize = true;
+        Dock = DockStyle.Top;
     }
 
     /// <summary>
-    /// A docked label spans its parent, so without a proposed width (Mono's dock layout asks that
-    /// way) it wraps at the parent's width; an undocked one is as wide as its text, at most the
-    /// proposed width.
+    /// Without a proposed width (Mono's dock layout asks that way) a docked label spans its parent
+    /// and wraps at the parent's width; otherwise it is as wide as its text, at most the proposed
+    /// width.
     /// </summary>
     public override Size GetPreferredSize(Size proposedSize)
     {
-        bool docked = Dock != DockStyle.None && Parent is not null;
-        int width = proposedSize.Width is > 0 and < int.MaxValue
-            ? proposedSize.Width
-            : docked ? Parent!.DisplayRectangle.Width : int.MaxValue;
+        bool proposed = proposedSize.Width is > 0 and < int.MaxValue;
+        bool fillsParent = !proposed && Dock != DockStyle.None && Parent is not null;
+        int width = proposed ? proposedSize.Width : fillsParent ? Parent!.DisplayRectangle.Width : int.MaxValue;
         Size text = TextRenderer.MeasureText(Text, Font,
             new Size(Math.Max(1, width - Padding.Horizontal), int.MaxValue), MeasureFlags);
         return new Size(
-            docked && width < int.MaxValue ? width : Math.Min(width, text.Width + Padding.Horizontal),
+            fillsParent ? width : Math.Min(width, text.Width + Padding.Horizontal),
             text.Height + Padding.Vertical);
     }
 }
