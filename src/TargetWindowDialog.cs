@@ -66,7 +66,7 @@ internal sealed class TargetWindowDialog : Form
         body.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
         body.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         body.Controls.Add(new WrappingLabel { Text = "Zielfenster auswählen", Font = AppTheme.CreateUiFont(13F, FontStyle.Bold), ForeColor = AppTheme.Text, Margin = new Padding(0, 0, 0, 3) }, 0, 0);
-        body.Controls.Add(new WrappingLabel { Text = "Erfasste Texte werden direkt in dieses Fenster eingefügt. Ohne Ziel fügen Sie selbst mit Strg+Alt+V ein.", ForeColor = AppTheme.MutedText }, 0, 1);
+        body.Controls.Add(new WrappingLabel { Text = "Erfasste Texte werden direkt in dieses Fenster eingefügt. Ohne Ziel fügen Sie selbst mit Strg+Alt+V ein.", ForeColor = AppTheme.MutedText, Margin = Padding.Empty }, 0, 1);
         _windows.DoubleClick += (_, _) => { if (_windows.SelectedIndex >= 0) Accept(); };
         body.Controls.Add(_windows, 0, 2);
 
