@@ -14,8 +14,8 @@ internal static class UiSelectionLogic
     private static readonly Size AboutLogicalMinimumSize = new(520, 360);
 
     /// <summary>
-    /// Client width from which two cards fit side by side; the 760-pixel minimum window falls
-    /// below it and stacks the cards.
+    /// Client width from which two cards fit side by side; the minimum window at 96 DPI (760
+    /// pixels) falls below it and stacks the cards.
     /// </summary>
     private const int TwoColumnMinimumClientWidth = 900;
     private const int StatusTextMaximumLength = 160;
