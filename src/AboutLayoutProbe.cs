@@ -5,14 +5,14 @@
 namespace QuellenHelfer;
 
 internal readonly record struct AboutLayoutProbe(
-    bool CloseButtonIsStandardButton,
-    bool CloseButtonHandleCreated,
-    string CloseButtonText,
-    bool CloseButtonVisible,
-    bool CloseButtonHasPaintableSize,
-    bool CloseButtonInsideActionHost,
-    bool ActionsInsideBody,
+    bool ButtonContract,
+    bool HandleCreated,
+    string Text,
+    bool Visible,
+    bool HasPaintableSize,
+    bool InsideActionHost,
+    bool InsideBody,
     bool ContentInsideCard,
     bool ExactContentFits,
     bool ResponsibilityFits,
-    double CloseButtonContrast);
+    double Contrast);

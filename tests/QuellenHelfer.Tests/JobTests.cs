@@ -150,9 +150,9 @@ public sealed class JobTests : IDisposable
         foreach (int dpi in new[] { 96, 144 })
         {
             AboutLayoutProbe probe = AboutDialog.ProbeLayoutAtDpi(dpi);
-            Assert.True(probe.CloseButtonHasPaintableSize && probe.CloseButtonInsideActionHost && probe.ActionsInsideBody
+            Assert.True(probe.ButtonContract && probe.Visible && probe.HasPaintableSize && probe.InsideActionHost && probe.InsideBody
                 && probe.ContentInsideCard && probe.ExactContentFits && probe.ResponsibilityFits);
-            Assert.True(probe.CloseButtonContrast >= 4.5);
+            Assert.True(probe.Contrast >= 4.5);
         }
 
         ProcessStartInfo homepage = AboutDialogContent.CreateHomepageStartInfo();
