@@ -101,7 +101,7 @@ public sealed class MainForm : Form
     /// up, so a form built just for measuring has no side effects.
     /// </summary>
     private readonly bool _layoutProbeMode;
-    private const string ManualTargetText = "Nur erfassen – manuell einfügen";
+    internal const string ManualTargetText = "Nur erfassen – manuell einfügen";
 
     public MainForm(Icon? appIcon = null)
         : this(appIcon, layoutProbeMode: false)

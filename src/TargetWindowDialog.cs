@@ -9,8 +9,6 @@ namespace QuellenHelfer;
 
 internal sealed class TargetWindowDialog : Form
 {
-    private const string ManualTargetText = "Nur erfassen – manuell einfügen";
-
     private readonly IWindowService _windowService;
     private readonly ListBox _windows = new()
     {
@@ -96,7 +94,7 @@ internal sealed class TargetWindowDialog : Form
         IReadOnlyList<WindowCandidate> windows = _windowService.GetTargetWindows();
         _windows.BeginUpdate();
         _windows.Items.Clear();
-        _windows.Items.Add(ManualTargetText);
+        _windows.Items.Add(MainForm.ManualTargetText);
         foreach (WindowCandidate window in windows) _windows.Items.Add(window);
         _windows.EndUpdate();
         WindowCandidate? match = WindowTargetLogic.MatchSavedTarget(preselect!, windows);
