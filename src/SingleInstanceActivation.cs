@@ -3,7 +3,7 @@
  * decides the role; a second start posts a registered window message to all top-level windows, and
  * the first instance's main window comes forward when it receives it.
  */
-using System.Threading;
+using System.Runtime.InteropServices;
 
 namespace QuellenHelfer;
 
@@ -11,17 +11,18 @@ internal static class SingleInstanceActivation
 {
     private const string MutexName = @"Local\QuellenHelfer.SingleInstance";
     private static readonly uint ActivationMessage = NativeMethods.RegisterWindowMessage("QuellenHelfer.ActivateInstance");
-    private static Mutex? _instanceMutex;
+    private static IntPtr _instanceMutex;
 
     /// <summary>
-    /// The primary keeps the mutex until the process ends; a secondary releases its handle at once.
+    /// The primary keeps the mutex handle until the process ends; a secondary, whose handle comes
+    /// with ERROR_ALREADY_EXISTS, closes it at once.
     /// </summary>
     public static SingleInstanceRole AcquireRole()
     {
-        var mutex = new Mutex(true, MutexName, out bool createdNew);
-        if (!createdNew)
+        IntPtr mutex = NativeMethods.CreateMutex(IntPtr.Zero, true, MutexName);
+        if (mutex != IntPtr.Zero && Marshal.GetLastWin32Error() == NativeMethods.ErrorAlreadyExists)
         {
-            mutex.Dispose();
+            NativeMethods.CloseHandle(mutex);
             return SingleInstanceRole.Secondary;
         }
 

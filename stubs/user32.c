@@ -2,8 +2,8 @@
  * Stand-in for the Windows desktop over X11, used only on this machine to run QuellenHelfer under
  * Mono. It holds just the user32, kernel32, dwmapi, ole32 and oleaut32 functions the program
  * calls and does their work on the X server. Built as libuser32.so, also found under the names
- * libdwmapi.so, libole32.so and liboleaut32.so; GetCurrentThreadId (kernel32) is found only when
- * the library is loaded with LD_PRELOAD.
+ * libdwmapi.so, libole32.so and liboleaut32.so; the kernel32 functions (GetCurrentThreadId,
+ * CreateMutexW, CloseHandle) are found only when the library is loaded with LD_PRELOAD.
  *
  * A window handle is an X window id. A top-level window is the X window that carries the title:
  * a child of the root or, under a window manager's frame, its first titled descendant. Calls that
@@ -33,6 +33,7 @@ typedef int32_t HRESULT;
 #define WM_HOTKEY 0x0312
 #define HWND_BROADCAST 0xFFFF
 #define ERROR_INVALID_PARAMETER 87
+#define ERROR_ALREADY_EXISTS 183
 #define ERROR_HOTKEY_ALREADY_REGISTERED 1409
 
 static pthread_mutex_t mu = PTHREAD_MUTEX_INITIALIZER;
@@ -179,6 +180,26 @@ static unsigned modmask(Display *d, KeySym ks)
     return r;
 }
 
+/* A 0-terminated UTF-16 string as UTF-8; the caller frees it. */
+static char *utf8(const WCHAR *name)
+{
+    size_t n = 0;
+    while (name[n]) n++;
+    char *s = malloc(3 * n + 1), *o = s;
+    for (size_t i = 0; i < n; i++) {
+        uint32_t c = name[i];
+        if (c >= 0xD800 && c < 0xDC00 && i + 1 < n) c = 0x10000 + ((c - 0xD800) << 10) + (name[++i] - 0xDC00);
+        if (c < 0x80) *o++ = (char)c;
+        else {
+            int k = c < 0x800 ? 1 : c < 0x10000 ? 2 : 3;
+            *o++ = (char)((0xFF00 >> (k + 1)) | c >> (6 * k));
+            while (k--) *o++ = (char)(0x80 | ((c >> (6 * k)) & 0x3F));
+        }
+    }
+    *o = 0;
+    return s;
+}
+
 /* ---- Windows ---- */
 
 WINBOOL EnumWindows(WINBOOL (*callback)(HWND, intptr_t), intptr_t lparam)
@@ -283,6 +304,46 @@ uint32_t GetWindowThreadProcessId(HWND h, uint32_t *pid)
 }
 
 uint32_t GetCurrentThreadId(void) { return (uint32_t)gettid(); }
+
+/* ---- Named mutexes ---- */
+
+/* A named mutex is the X selection of its name: one owner on the display (a session's Local\),
+ * given up by the server when the owner's connection closes. The handle that made it is the
+ * selection's owner window; a handle to an existing one is the name's atom and holds nothing. */
+void *CreateMutexW(void *attributes, WINBOOL initial_owner, const WCHAR *name)
+{
+    (void)attributes; (void)initial_owner;
+    Display *d = name && *name ? lock() : NULL;
+    if (!d) { errno = ERROR_INVALID_PARAMETER; return NULL; }
+    char *s = utf8(name);
+    Atom a = XInternAtom(d, s, False);
+    free(s);
+    Window w = 0;
+    XGrabServer(d); /* no other client takes the selection between the look and the claim */
+    if (XGetSelectionOwner(d, a) == None) {
+        w = XCreateSimpleWindow(d, DefaultRootWindow(d), 0, 0, 1, 1, 0, 0, 0);
+        XSetSelectionOwner(d, a, w, CurrentTime);
+    }
+    XUngrabServer(d);
+    XSync(d, False);
+    unlock();
+    errno = w ? 0 : ERROR_ALREADY_EXISTS;
+    return (void *)(w ? w : a);
+}
+
+/* Destroying an owner window frees its selection. The owner windows are the only windows of the
+ * shared connection: their ids lie in its resource range, which no atom reaches. */
+WINBOOL CloseHandle(void *h)
+{
+    Display *d = lock();
+    if (!d) return 0;
+    Window w = (Window)(uintptr_t)h;
+    if ((w & ~d->resource_mask) == d->resource_base) XDestroyWindow(d, w);
+    XSync(d, False);
+    WINBOOL r = w && !dpy_err;
+    unlock();
+    return r;
+}
 
 /* The window holding the X input focus; where that is PointerRoot or none, the one under the pointer. */
 HWND GetForegroundWindow(void)
@@ -480,20 +541,7 @@ unsigned SendInput(unsigned count, const INPUT *inputs, int size)
 unsigned RegisterWindowMessageW(const WCHAR *name)
 {
     if (!name || !*name) return 0;
-    size_t n = 0;
-    while (name[n]) n++;
-    char *s = malloc(3 * n + 1), *o = s;
-    for (size_t i = 0; i < n; i++) { /* UTF-16 to UTF-8 */
-        uint32_t c = name[i];
-        if (c >= 0xD800 && c < 0xDC00 && i + 1 < n) c = 0x10000 + ((c - 0xD800) << 10) + (name[++i] - 0xDC00);
-        if (c < 0x80) *o++ = (char)c;
-        else {
-            int k = c < 0x800 ? 1 : c < 0x10000 ? 2 : 3;
-            *o++ = (char)((0xFF00 >> (k + 1)) | c >> (6 * k));
-            while (k--) *o++ = (char)(0x80 | ((c >> (6 * k)) & 0x3F));
-        }
-    }
-    *o = 0;
+    char *s = utf8(name);
     Display *d = lock();
     unsigned r = d ? 0xC000 + (unsigned)(XInternAtom(d, s, False) % 0x4000) : 0;
     if (d) unlock();
