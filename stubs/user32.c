@@ -180,6 +180,14 @@ static unsigned modmask(Display *d, KeySym ks)
     return r;
 }
 
+/* Windows' generic Shift, Ctrl and Alt stand for the left and the right key: the right one's keysym. */
+static KeySym right(unsigned vk)
+{
+    return vk == 0x10 ? XK_Shift_R : vk == 0x11 ? XK_Control_R : vk == 0x12 ? XK_Alt_R : NoSymbol;
+}
+
+static int pressed(const char *map, KeyCode kc) { return kc && (map[kc / 8] >> (kc % 8) & 1); }
+
 /* A 0-terminated UTF-16 string as UTF-8; the caller frees it. */
 static char *utf8(const WCHAR *name)
 {
@@ -518,23 +526,50 @@ typedef struct {
     };
 } INPUT; /* the Win32 x64 layout: 40 bytes */
 
-/* Types keyboard inputs with XTest into the focused window; returns how many were sent. */
+/* Sends a press or release with XTest when it changes the key's state in map, and records it. */
+static void fake_key(Display *d, char *map, KeyCode kc, int down)
+{
+    if (!kc || pressed(map, kc) == down) return;
+    XTestFakeKeyEvent(d, kc, down, CurrentTime);
+    map[kc / 8] ^= (char)(1 << (kc % 8));
+}
+
+/* Types keyboard inputs with XTest into the focused window; returns how many were sent. Windows
+ * repeats the key-down of a key that is down, X drops it: such a key is let go of first. The key-up
+ * of the generic Shift, Ctrl or Alt lets go of the left and the right key. */
 unsigned SendInput(unsigned count, const INPUT *inputs, int size)
 {
     if (size != (int)sizeof(INPUT)) { errno = ERROR_INVALID_PARAMETER; return 0; }
     Display *d = lock();
     if (!d) return 0;
+    char map[32];
+    XQueryKeymap(d, map);
     unsigned i = 0;
     for (; i < count && inputs[i].type == 1; i++) {
-        KeySym ks = keysym(inputs[i].ki.vk);
-        KeyCode kc = ks ? XKeysymToKeycode(d, ks) : 0;
+        unsigned vk = inputs[i].ki.vk;
+        KeyCode kc = keysym(vk) ? XKeysymToKeycode(d, keysym(vk)) : 0;
         if (!kc) break;
-        XTestFakeKeyEvent(d, kc, !(inputs[i].ki.flags & 2), CurrentTime);
+        fake_key(d, map, kc, 0);
+        if (inputs[i].ki.flags & 2) fake_key(d, map, right(vk) ? XKeysymToKeycode(d, right(vk)) : 0, 0);
+        else fake_key(d, map, kc, 1);
     }
     XSync(d, False);
     unlock();
     if (i < count) errno = ERROR_INVALID_PARAMETER;
     return i;
+}
+
+/* High bit set while the key is down; the generic Shift, Ctrl and Alt are down with either key. */
+short GetAsyncKeyState(int vk)
+{
+    Display *d = lock();
+    if (!d) return 0;
+    char map[32];
+    XQueryKeymap(d, map);
+    KeySym ks = keysym((unsigned)vk), rs = right((unsigned)vk);
+    int down = (ks && pressed(map, XKeysymToKeycode(d, ks))) || (rs && pressed(map, XKeysymToKeycode(d, rs)));
+    unlock();
+    return down ? (short)0x8000 : 0;
 }
 
 /* The name's X atom, shared by every client of the server, mapped into 0xC000-0xFFFF. */

@@ -98,6 +98,24 @@ public sealed class JobTests : IDisposable
         Assert.Equal(CopiedText + NewLine + NewLine + "Quelle: " + SourceUrl, Clipboard.GetText());
     }
 
+    /// <summary>
+    /// The hotkey arrives while the user still holds Alt: the copy and paste keys go out without it.
+    /// </summary>
+    [Fact]
+    public void TargetWindow_ReceivesCtrlVWithoutTheAltStillHeldFromTheHotkey()
+    {
+        WindowCandidate target = StartTargetWindow();
+        new AppSettings { TargetWindow = target.Identity }.Save();
+        MainForm form = ShowMainForm();
+        Xdotool("keydown alt");
+        _cleanup.Add(new Disposer(() => Xdotool("keyup alt")));
+
+        Capture(form, "Text und Quelle direkt eingefügt in: " + target.DisplayName);
+
+        WaitForPastesInTarget(1);
+        lock (_targetOutput) Assert.Matches(@"state 0x4, keycode \d+ \(keysym 0x76, v\)", _targetOutput.ToString());
+    }
+
     [Fact]
     public void DisplayMode_ChangeIsSavedAndUsedInTheNote()
     {
@@ -263,6 +281,8 @@ public sealed class JobTests : IDisposable
         Pump(() => (window = new NativeWindowService().GetTargetWindows().FirstOrDefault(candidate => candidate.ProcessName == "xev")) is not null);
         return window!;
     }
+
+    private static void Xdotool(string arguments) => Process.Start("xdotool", arguments)!.WaitForExit();
 
     /// <summary>
     /// xev prints the V key once for its press and once for its release.
