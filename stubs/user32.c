@@ -186,6 +186,9 @@ static KeySym right(unsigned vk)
     return vk == 0x10 ? XK_Shift_R : vk == 0x11 ? XK_Control_R : vk == 0x12 ? XK_Alt_R : NoSymbol;
 }
 
+/* The keysym's keycode, 0 for NoSymbol (which would match any empty keymap entry). */
+static KeyCode keycode(Display *d, KeySym ks) { return ks ? XKeysymToKeycode(d, ks) : 0; }
+
 static int pressed(const char *map, KeyCode kc) { return kc && (map[kc / 8] >> (kc % 8) & 1); }
 
 /* A 0-terminated UTF-16 string as UTF-8; the caller frees it. */
@@ -472,7 +475,7 @@ WINBOOL RegisterHotKey(HWND h, int id, unsigned mods, unsigned vk)
         pthread_create(&t, NULL, hotkey_thread, NULL);
         pthread_detach(t);
     }
-    KeyCode kc = hk && keysym(vk) ? XKeysymToKeycode(hk, keysym(vk)) : 0;
+    KeyCode kc = hk ? keycode(hk, keysym(vk)) : 0;
     int error = kc && nkeys < 32 ? 0 : ERROR_INVALID_PARAMETER;
     unsigned xmods = 0;
     if (!error) {
@@ -547,10 +550,10 @@ unsigned SendInput(unsigned count, const INPUT *inputs, int size)
     unsigned i = 0;
     for (; i < count && inputs[i].type == 1; i++) {
         unsigned vk = inputs[i].ki.vk;
-        KeyCode kc = keysym(vk) ? XKeysymToKeycode(d, keysym(vk)) : 0;
+        KeyCode kc = keycode(d, keysym(vk));
         if (!kc) break;
         fake_key(d, map, kc, 0);
-        if (inputs[i].ki.flags & 2) fake_key(d, map, right(vk) ? XKeysymToKeycode(d, right(vk)) : 0, 0);
+        if (inputs[i].ki.flags & 2) fake_key(d, map, keycode(d, right(vk)), 0);
         else fake_key(d, map, kc, 1);
     }
     XSync(d, False);
@@ -566,8 +569,7 @@ short GetAsyncKeyState(int vk)
     if (!d) return 0;
     char map[32];
     XQueryKeymap(d, map);
-    KeySym ks = keysym((unsigned)vk), rs = right((unsigned)vk);
-    int down = (ks && pressed(map, XKeysymToKeycode(d, ks))) || (rs && pressed(map, XKeysymToKeycode(d, rs)));
+    int down = pressed(map, keycode(d, keysym((unsigned)vk))) || pressed(map, keycode(d, right((unsigned)vk)));
     unlock();
     return down ? (short)0x8000 : 0;
 }
