@@ -54,7 +54,7 @@ public static partial class ClipboardFormats
     /// </summary>
     public static string? GuessSourceFromText(string? text)
     {
-        if (!Uri.TryCreate(text!.Trim(), UriKind.Absolute, out var uri) ||
+        if (!Uri.TryCreate(text?.Trim(), UriKind.Absolute, out var uri) ||
             (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
             return null;
 
@@ -95,7 +95,7 @@ public static partial class ClipboardFormats
 
         // The button label stands alone in OpenButton mode for a web source with a target; every
         // other case is prefixed with a bold Quelle: label.
-        var sourcePrefix = mode == SourceDisplayMode.OpenButton && !content.IsLocalFile && sourceTarget is not null
+        var sourcePrefix = mode == SourceDisplayMode.OpenButton && !content.IsLocalFile && !string.IsNullOrWhiteSpace(sourceTarget)
             ? string.Empty
             : "<b>Quelle:</b> ";
         var body = "<div>"
@@ -166,7 +166,7 @@ public static partial class ClipboardFormats
             : mode == SourceDisplayMode.OpenButton && !content.IsLocalFile
                 ? $"{{\\field{{\\*\\fldinst HYPERLINK \"{EscapeRtfField(sourceTarget)}\"}}{{\\fldrslt\\ulnone\\cf5\\highlight2\\b {escapedSource}\\b0\\highlight0}}}}"
                 : $"{{\\field{{\\*\\fldinst HYPERLINK \"{EscapeRtfField(sourceTarget)}\"}}{{\\fldrslt\\ul\\cf2 {escapedSource}}}}}";
-        var sourcePrefix = mode == SourceDisplayMode.OpenButton && !content.IsLocalFile && sourceTarget is not null
+        var sourcePrefix = mode == SourceDisplayMode.OpenButton && !content.IsLocalFile && !string.IsNullOrWhiteSpace(sourceTarget)
             ? string.Empty
             : "\\b Quelle:\\b0  ";
 
@@ -232,7 +232,7 @@ public static partial class ClipboardFormats
         {
             var source = mode == SourceDisplayMode.OpenButton
                 && !content.IsLocalFile
-                && content.LinkTarget is not null
+                && !string.IsNullOrWhiteSpace(content.LinkTarget)
                     ? "Quelle öffnen: " + content.LinkTarget
                     : SourcePresentation.GetLinkText(content, mode);
             return $"Quelle {index + 1}: {source}";

@@ -35,7 +35,7 @@ internal static class SourcePresentation
     /// followed by the target, like the collected list does.
     /// </summary>
     public static string GetPlainText(CapturedContent content, SourceDisplayMode mode) =>
-        mode == SourceDisplayMode.OpenButton && !content.IsLocalFile && content.LinkTarget is not null
+        mode == SourceDisplayMode.OpenButton && !content.IsLocalFile && !string.IsNullOrWhiteSpace(content.LinkTarget)
             ? OpenButtonText + ": " + content.LinkTarget
             : "Quelle: " + GetLinkText(content, mode);
 }

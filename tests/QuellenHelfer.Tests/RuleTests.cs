@@ -76,6 +76,13 @@ public class ClipboardFormatsRuleTests : Rules
         Assert.Equal(expected, ClipboardFormats.ExtractSourceUrl(clipboardHtml));
 
     [Theory]
+    [InlineData(" https://Example.org/a \r\n", "https://example.org/a")]
+    [InlineData("file:///tmp/Bericht.pdf", null)]
+    [InlineData(null, null)]
+    public void GuessedSourceIsOnlyAWebAddress(string? text, string? expected) =>
+        Assert.Equal(expected, ClipboardFormats.GuessSourceFromText(text));
+
+    [Theory]
     [InlineData("web", SourceDisplayMode.OpenButton, ButtonHtml, ButtonRtf)]
     [InlineData("web", SourceDisplayMode.FullUrl, "<b>Quelle:</b> <a href=\"" + WebHtml + "\">" + WebHtml + "</a>",
         "\\b Quelle:\\b0  {\\field{\\*\\fldinst HYPERLINK \"" + Web + "\"}{\\fldrslt\\ul\\cf2 " + Web + "}}")]
