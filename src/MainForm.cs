@@ -1029,7 +1029,11 @@ public sealed class MainForm : Form
         NativeMethods.SendCtrlKey(Keys.V);
         // The first added source binds the collection to this window; later manual pastes must go
         // to the same window, as checked above.
-        _collection.TryAdd(content, stillForeground, out _);
+        if (!_collection.TryAdd(content, stillForeground, out string? error))
+        {
+            Fail(error ?? "Die Quelle konnte nicht zur Sammlung hinzugefügt werden.");
+            return;
+        }
         _capturedAddedToCollection = true;
         await Task.Delay(120);
         // The window is validated again 120 ms after the paste, and a refreshed identity is stored
