@@ -215,9 +215,10 @@ internal sealed class DogEasterEggOverlay : Window
         _finishing = true;
         CompositionTarget.Rendering -= OnRendering;
         _clock.Stop();
-        // Close leads to OnClosed, which raises AnimationClosed. A window that never loaded is
-        // notified directly instead, so listeners always hear back.
-        if (IsLoaded)
+        // Close leads to OnClosed, which raises AnimationClosed; a window that was shown but has
+        // not loaded yet is closed too. A window that was never shown is notified directly
+        // instead, so listeners always hear back.
+        if (IsLoaded || new WindowInteropHelper(this).Handle != IntPtr.Zero)
         {
             Close();
         }

@@ -2,7 +2,7 @@
  * Builds a round info button that shows a glyph from an installed Segoe icon font, or else a
  * bitmap of the system information icon. InfoGlyphProvider picks the font from the installed
  * family names, preferring the Fluent font over MDL2. The button records which source it used in
- * GlyphSource and owns the fallback bitmap, disposing it along with itself.
+ * GlyphSource and owns the icon font or the fallback bitmap, disposing it along with itself.
  */
 using System.Collections.Generic;
 using System.Drawing.Text;
@@ -32,6 +32,10 @@ internal sealed class InfoGlyphButton : Button
     /// Set only on the fallback path; this button created the bitmap, so it disposes it.
     /// </summary>
     private readonly Image? _ownedFallbackImage;
+    /// <summary>
+    /// Set only on the font path; this button created the font, so it disposes it.
+    /// </summary>
+    private readonly Font? _ownedFont;
     public InfoGlyphSource GlyphSource { get; }
 
     public InfoGlyphButton()
@@ -55,7 +59,7 @@ internal sealed class InfoGlyphButton : Button
             FontFamily.Families.Select(item => item.Name));
         if (family is not null)
         {
-            Font = new Font(family, 14.0F, FontStyle.Regular, GraphicsUnit.Point);
+            Font = _ownedFont = new Font(family, 14.0F, FontStyle.Regular, GraphicsUnit.Point);
             Text = "\uE946";
             GlyphSource = family.Equals(
                     InfoGlyphProvider.FluentFontFamily,
@@ -88,8 +92,9 @@ internal sealed class InfoGlyphButton : Button
     protected override void Dispose(bool disposing)
     {
         // The owned bitmap is released only when disposing is true, before the base releases the
-        // rest.
+        // rest; the owned font after it, once the base no longer uses it.
         if (disposing) _ownedFallbackImage?.Dispose();
         base.Dispose(disposing);
+        if (disposing) _ownedFont?.Dispose();
     }
 }
