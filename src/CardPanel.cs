@@ -15,7 +15,7 @@ internal class CardPanel : Panel
     /// <summary>
     /// Corner radius in pixels at 96 DPI; ScaleValue converts it before every use.
     /// </summary>
-    public int CornerRadius { get; set; } = 8;
+    public int CornerRadius { get; set; } = AppTheme.CardCornerRadius;
 
     public CardPanel()
     {

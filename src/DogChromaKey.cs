@@ -25,7 +25,7 @@ internal static class DogChromaKey
     /// The "00" format pads the index to two digits, which yields the six names DogWalk01Key
     /// through DogWalk06Key.
     /// </summary>
-    private static readonly string[] WalkResourceNames = Enumerable.Range(1, 6)
+    private static readonly string[] WalkResourceNames = Enumerable.Range(1, DogAnimationTimeline.WalkFrameCount)
         .Select(static index => $"QuellenHelfer.Assets.EasterEgg.DogWalk{index:00}Key.png")
         .ToArray();
 

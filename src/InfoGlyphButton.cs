@@ -60,7 +60,7 @@ internal sealed class InfoGlyphButton : Button
         if (family is not null)
         {
             Font = _ownedFont = new Font(family, 14.0F, FontStyle.Regular, GraphicsUnit.Point);
-            Text = "\uE946";
+            Text = InfoGlyphProvider.InfoGlyph;
             GlyphSource = family.Equals(
                     InfoGlyphProvider.FluentFontFamily,
                     StringComparison.OrdinalIgnoreCase)

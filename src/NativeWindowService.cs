@@ -62,7 +62,7 @@ namespace QuellenHelfer
         public async Task<bool> ActivateAsync(WindowCandidate target)
         {
             if (!TryValidate(target, out var current) || current is null) return false;
-            if (NativeMethods.IsIconic(current.Handle)) NativeMethods.ShowWindowAsync(current.Handle, 9);
+            if (NativeMethods.IsIconic(current.Handle)) NativeMethods.ShowWindowAsync(current.Handle, NativeMethods.SwShowRestore);
 
             // Vordergrundrechte gehören nicht dem Zielprogramm, sondern dem Fenster,
             // das aktiv ist, wenn der Benutzer im Hauptfenster auf «Los!» drückt.

@@ -60,7 +60,7 @@ internal sealed class RoundedButton : Button
         base.OnSizeChanged(e);
         using GraphicsPath path = CardPanel.CreateRoundedPath(
             ClientRectangle,
-            Math.Max(3, (int)Math.Round(6 * DeviceDpi / 96.0f)));
+            Math.Max(3, (int)Math.Round(AppTheme.ButtonCornerRadius * DeviceDpi / 96.0f)));
         // The path above uses a 6-pixel radius scaled from 96 DPI, e.g. 9 at 144 DPI and never
         // under 3; the previous region is disposed first.
         Region?.Dispose();
