@@ -13,7 +13,7 @@ using System.Text.RegularExpressions;
 
 namespace QuellenHelfer;
 
-public static partial class ClipboardFormats
+public static class ClipboardFormats
 {
     /// <summary>
     /// Only http and https addresses count; a file: or other scheme found in the header yields
@@ -38,7 +38,7 @@ public static partial class ClipboardFormats
         if (string.IsNullOrWhiteSpace(clipboardHtml))
             return null;
 
-        var match = SourceUrlRegex().Match(clipboardHtml);
+        var match = SourceUrlRegex.Match(clipboardHtml);
         if (!match.Success)
             return null;
 
@@ -356,7 +356,5 @@ public static partial class ClipboardFormats
     /// Multiline and case-insensitive: matches the first line starting with SourceURL:, and the
     /// lazy group with trailing \s* leaves out spaces and the \r of a CRLF line end.
     /// </summary>
-    private static readonly Regex SourceUrlPattern = new(@"(?im)^SourceURL:\s*(.+?)\s*$");
-
-    private static Regex SourceUrlRegex() => SourceUrlPattern;
+    private static readonly Regex SourceUrlRegex = new(@"(?im)^SourceURL:\s*(.+?)\s*$");
 }
