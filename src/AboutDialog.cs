@@ -14,8 +14,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.Text.Json;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace QuellenHelfer;
@@ -299,7 +297,7 @@ internal sealed class AboutDialog : Form
     {
         // Creates a real dialog but detaches its control tree and lays it out inside a plain
         // panel, so no window is shown.
-        using var dialog = new AboutDialog(System.Drawing.SystemIcons.Application);
+        using var dialog = new AboutDialog(SystemIcons.Application);
         dialog.Controls.Remove(dialog._root);
         using var host = new Panel
         {

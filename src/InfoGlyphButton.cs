@@ -70,7 +70,7 @@ internal sealed class InfoGlyphButton : Button
         else
         {
             // ToBitmap yields a new bitmap kept in the owned field so Dispose can release it.
-            _ownedFallbackImage = System.Drawing.SystemIcons.Information.ToBitmap();
+            _ownedFallbackImage = SystemIcons.Information.ToBitmap();
             Image = _ownedFallbackImage;
             Text = string.Empty;
             GlyphSource = InfoGlyphSource.SystemInformationIcon;

@@ -7,7 +7,6 @@
  * late by member name and released in finally blocks, and expected COM and conversion failures
  * become null.
  */
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

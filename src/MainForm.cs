@@ -8,7 +8,6 @@
  * finish button pastes all sources as one block; display mode, insertion order and target are
  * saved through AppSettings whenever they change.
  */
-using System.ComponentModel;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -569,11 +568,11 @@ public sealed class MainForm : Form
         _settingsGrid.ResumeLayout(performLayout: true);
     }
 
-        /// <summary>
-        /// Grid defaults shared by all cards; ApplyResponsiveLayout later changes AutoSize and Dock
-        /// when the one-column layout is used.
-        /// </summary>
-        private static void PrepareGridCard(CardPanel card)
+    /// <summary>
+    /// Grid defaults shared by all cards; ApplyResponsiveLayout later changes AutoSize and Dock
+    /// when the one-column layout is used.
+    /// </summary>
+    private static void PrepareGridCard(CardPanel card)
     {
         card.Dock = DockStyle.Fill;
         card.AutoSize = false;

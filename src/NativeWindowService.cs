@@ -7,7 +7,6 @@
  */
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using System.Text;
 
 namespace QuellenHelfer
@@ -115,11 +114,10 @@ namespace QuellenHelfer
                 // This throws if the process has exited in the meantime; the filtered catch then
                 // drops the window instead of failing the whole enumeration.
                 using var process = Process.GetProcessById((int)processId);
-                var cloakedState = 0;
                 NativeMethods.DwmGetWindowAttribute(
                     handle,
                     NativeMethods.DWMWA_CLOAKED,
-                    out cloakedState,
+                    out int cloakedState,
                     sizeof(int));
                 return new WindowCandidate(
                     handle,
