@@ -97,7 +97,7 @@ internal static class DogChromaKey
 
         var width = sources.Max(static source => source.PixelWidth);
         var height = sources.Max(static source => source.PixelHeight);
-        var bgra = new BitmapSource[sources.Count];
+        var normalizedFrames = new BitmapSource[sources.Count];
 
         for (var sourceIndex = 0; sourceIndex < sources.Count; sourceIndex++)
         {
@@ -107,7 +107,7 @@ internal static class DogChromaKey
             converted.CopyPixels(sourcePixels, sourceStride, 0);
 
             var targetStride = checked(width * 4);
-            var transparent = new byte[checked(targetStride * height)];
+            var targetPixels = new byte[checked(targetStride * height)];
             // Integer division puts any odd remainder on the right or bottom. Example: a canvas
             // 300 wide and a frame 295 wide give 2 pixels on the left and 3 on the right.
             var offsetX = (width - converted.PixelWidth) / 2;
@@ -118,7 +118,7 @@ internal static class DogChromaKey
                 Buffer.BlockCopy(
                     sourcePixels,
                     row * sourceStride,
-                    transparent,
+                    targetPixels,
                     (row + offsetY) * targetStride + offsetX * 4,
                     sourceStride);
             }
@@ -130,14 +130,14 @@ internal static class DogChromaKey
                 converted.DpiY,
                 PixelFormats.Bgra32,
                 null,
-                transparent,
+                targetPixels,
                 targetStride);
             normalized.Freeze();
-            bgra[sourceIndex] = normalized;
+            normalizedFrames[sourceIndex] = normalized;
         }
 
         // Callers get a read-only view of the array.
-        return Array.AsReadOnly(bgra);
+        return Array.AsReadOnly(normalizedFrames);
     }
 
     private static BitmapSource LoadAndRemoveGreen(string resourceName)

@@ -248,8 +248,8 @@ internal static class LocalDocumentSource
 
         try
         {
-            string combined = Path.GetFullPath(fullName);
-            return Path.IsPathRooted(combined) && fileExists(combined) ? combined : null;
+            string normalized = Path.GetFullPath(fullName);
+            return Path.IsPathRooted(normalized) && fileExists(normalized) ? normalized : null;
         }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
         {
@@ -274,8 +274,8 @@ internal static class LocalDocumentSource
                 return null;
             }
 
-            string combined = Path.GetFullPath(fullName);
-            return fileExists(combined) ? combined : null;
+            string normalized = Path.GetFullPath(fullName);
+            return fileExists(normalized) ? normalized : null;
         }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
         {

@@ -637,9 +637,9 @@ public sealed class MainForm : Form
         using MainForm form = new(SystemIcons.Application, layoutProbeMode: true);
         form.Controls.Remove(form._scrollHost);
 
-        Size logicalSize = UiSelectionLogic.ScaleLogicalSize(
+        Size physicalSize = UiSelectionLogic.ScaleLogicalSize(
             new Size(1240, 700), dpi);
-        using Panel container = new() { Size = logicalSize, BackColor = AppTheme.Canvas };
+        using Panel container = new() { Size = physicalSize, BackColor = AppTheme.Canvas };
         // Scale überträgt die auf 96 dpi angelegte Anordnung auf die geprüfte DPI.
         float scaleFactor = Math.Max(96, dpi) / 96F;
         if (scaleFactor != 1F)
@@ -671,7 +671,7 @@ public sealed class MainForm : Form
             allOptionsVisible,
             statusVisible,
             !form._scrollHost.AutoScroll,
-            logicalSize);
+            physicalSize);
     }
 
     /// <summary>

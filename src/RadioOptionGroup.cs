@@ -130,17 +130,17 @@ internal sealed class RadioOptionGroup : TableLayoutPanel
 
     internal static RadioGroupLayoutProbe ProbeAtDpi(int availableWidth, int dpi, params string[] options)
     {
-        using var bounds = new Panel { Size = new Size(availableWidth, 500) };
+        using var host = new Panel { Size = new Size(availableWidth, 500) };
         using var group = new RadioOptionGroup(options) { Dock = DockStyle.Top };
         // DPI values below 96 are clamped to no scaling; 144 DPI gives a factor of 1.5.
         float scale = Math.Max(96, dpi) / 96.0F;
         if (scale != 1.0F) group.Scale(new SizeF(scale, scale));
-        bounds.Controls.Add(group);
+        host.Controls.Add(group);
         // Handles are created and layout forced so the button bounds hold real positions before
         // they are measured.
-        bounds.CreateControl();
+        host.CreateControl();
         group.CreateControl();
-        bounds.PerformLayout();
+        host.PerformLayout();
         group.PerformLayout();
 
         bool contained = group.Buttons.All(button =>
